@@ -9,9 +9,9 @@ namespace GamePatcher.Launcher.Config
     public static class LauncherConfig
     {
         /// <summary>
-        /// URL base do CDN de produção.
+        /// URL base do CDN: a variável de ambiente GAMEPATCHER_CDN_BASE_URL, ou a de produção.
         /// </summary>
-        public const string CDN_BASE_URL = "https://update.example";
+        public static string CDN_BASE_URL => Environment.GetEnvironmentVariable("GAMEPATCHER_CDN_BASE_URL") ?? "https://update.example";
 
         /// <summary>
         /// Caminho base do payload do jogo no CDN.
