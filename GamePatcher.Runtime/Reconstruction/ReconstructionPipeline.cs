@@ -32,8 +32,7 @@ namespace GamePatcher.Runtime.Reconstruction
                 var file = manifest.Files[i];
                 progress.ReportProgress(file.RelativePath, i + 1, manifest.Files.Count);
 
-                var path = GetGamePath(gameDir, file);
-                if (!File.Exists(path) || new FileInfo(path).Length != file.Size || HashFile(path) != file.FileHash)
+                if (IsMissingOrResized(gameDir, file) || HashFile(GetGamePath(gameDir, file)) != file.FileHash)
                     result.Add(file);
             }
             return result;
@@ -50,8 +49,7 @@ namespace GamePatcher.Runtime.Reconstruction
             var files = repairList ?? remote.Files.Where(file =>
                 localFiles == null
                 || !localFiles.Contains((file.RelativePath, file.FileHash))
-                || !File.Exists(GetGamePath(gameDir, file))
-                || new FileInfo(GetGamePath(gameDir, file)).Length != file.Size).ToList();
+                || IsMissingOrResized(gameDir, file)).ToList();
             if (files.Count == 0)
                 return;
 
@@ -127,6 +125,12 @@ namespace GamePatcher.Runtime.Reconstruction
 
         private static string GetGamePath(string gameDir, FileEntry file) =>
             Path.Combine(gameDir, file.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+
+        private static bool IsMissingOrResized(string gameDir, FileEntry file)
+        {
+            var info = new FileInfo(GetGamePath(gameDir, file));
+            return !info.Exists || info.Length != file.Size;
+        }
 
         private static string HashFile(string path)
         {
