@@ -66,6 +66,7 @@ namespace GamePatcher.Updater
             // Reusing one fixed backup name means a backup left over from an earlier run is
             // removed first, since File.Move fails if the destination exists.
             string backupPath = currentPath + ".old";
+            bool backedUp = false;
             try
             {
                 // A missing current file is allowed; the new file is then simply moved into place.
@@ -74,14 +75,23 @@ namespace GamePatcher.Updater
                     if (File.Exists(backupPath))
                         File.Delete(backupPath);
                     File.Move(currentPath, backupPath);
+                    backedUp = true;
                 }
-                // If this move fails after the backup was made, the current path is left empty and
-                // only the backup remains.
                 File.Move(newPath, currentPath);
             }
             catch (Exception ex)
             {
                 Console.Error.WriteLine("Replace failed: " + ex.Message);
+                // If the backup was made, move it back so the current path keeps the old version.
+                try
+                {
+                    if (backedUp)
+                        File.Move(backupPath, currentPath);
+                }
+                catch (Exception restoreEx)
+                {
+                    Console.Error.WriteLine("Restore failed: " + restoreEx.Message);
+                }
                 return 1;
             }
 
