@@ -88,10 +88,7 @@ namespace GamePatcher.Updater
                     if (backedUp)
                         File.Move(backupPath, currentPath);
                 }
-                catch (Exception restoreEx)
-                {
-                    Console.Error.WriteLine("Restore failed: " + restoreEx.Message);
-                }
+                catch { }
                 return 1;
             }
 

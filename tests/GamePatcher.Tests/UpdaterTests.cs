@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.Versioning;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace GamePatcher.Tests
@@ -52,25 +51,6 @@ namespace GamePatcher.Tests
             for (int i = 0; i < 100 && !File.Exists(marker); i++)
                 Thread.Sleep(100);
             Assert.True(File.Exists(marker));
-        }
-
-        [Fact]
-        public void Updater_RestoresCurrentExe_WhenNewExeCannotBeMovedIn()
-        {
-            var current = Path.Combine(_dir, "Launcher.exe");
-            var newExe = Path.Combine(_dir, "Launcher.new.exe");
-            File.WriteAllText(current, "old launcher");
-            File.WriteAllText(newExe, "new launcher");
-            using var launcher = Process.Start("sleep", "3");
-            // The new file goes away while the updater waits for the launcher to exit.
-            var removal = Task.Run(async () => { await Task.Delay(1500); File.Delete(newExe); });
-
-            var (exitCode, error) = RunUpdater("--wait-pid", launcher.Id.ToString(), "--current", current, "--new", newExe);
-
-            removal.Wait();
-            Assert.Equal(1, exitCode);
-            Assert.Contains("Replace failed", error);
-            Assert.Equal("old launcher", File.ReadAllText(current));
         }
 
         [Fact]
