@@ -89,10 +89,10 @@ namespace GamePatcher.Launcher.Engine
                 await downloader.DownloadFileAsync("manifest.bin", tempManifestPath, _progress, ct, showLogMessages: true).ConfigureAwait(false);
             }
 
-            var remoteManifest2 = UpdateChecker.LoadManifestFromFile(tempManifestPath);
-            var localManifest2  = UpdateChecker.LoadLocalManifest(localManifestPath);
+            var downloadedManifest = UpdateChecker.LoadManifestFromFile(tempManifestPath);
+            var installedManifest  = UpdateChecker.LoadLocalManifest(localManifestPath);
 
-            if (!UpdateChecker.NeedsUpdate(remoteManifest2, localManifest2))
+            if (!UpdateChecker.NeedsUpdate(downloadedManifest, installedManifest))
             {
                 _progress.ReportTotalProgress(100, 100);
                 _progress.ReportStage("Atualizado");
@@ -109,7 +109,7 @@ namespace GamePatcher.Launcher.Engine
             // The pipeline runs on the thread pool to keep the UI responsive, and ct also stops it
             // from starting if cancellation is already requested.
             await Task.Run(async () =>
-                await pipeline.RunAsync(remoteManifest2, localManifest2, gameDir, stagingDir, gameCdnBaseUrl, _progress, ct).ConfigureAwait(false), ct).ConfigureAwait(true);
+                await pipeline.RunAsync(downloadedManifest, installedManifest, gameDir, stagingDir, gameCdnBaseUrl, _progress, ct).ConfigureAwait(false), ct).ConfigureAwait(true);
 
             _progress.ReportStage("Gravando manifest...");
             _progress.ReportLog("Gravando manifest...");
