@@ -54,7 +54,7 @@ namespace GamePatcher.Launcher.Engine
                 // The downloader is scoped to this try block so it is disposed before the version
                 // file is read and deleted below.
                 using var verDownloader = new BundleDownloader(launcherCdnBaseUrl, stagingDir);
-                await verDownloader.DownloadFileAsync("version.txt", versionTempPath, progress, ct, verify: true).ConfigureAwait(false);
+                await verDownloader.DownloadFileAsync(LauncherConfig.LauncherVersionUrl, versionTempPath, progress, ct, verify: true).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -110,7 +110,7 @@ namespace GamePatcher.Launcher.Engine
                 progress.ReportLog($"Nova versão {remoteVersion} disponível, baixando...");
 
                 using var exeDownloader = new BundleDownloader(launcherCdnBaseUrl, stagingDir);
-                await exeDownloader.DownloadFileAsync("Launcher.exe", newExePath, progress, ct, verify: true).ConfigureAwait(false);
+                await exeDownloader.DownloadFileAsync(LauncherConfig.LauncherPackageUrl, newExePath, progress, ct, verify: true).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
