@@ -28,8 +28,7 @@ namespace GamePatcher.Launcher
         {
             InitializeComponent();
 
-            var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var version = assembly.GetName().Version;
+            var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             // ToString(3) shows major.minor.build only; the fallback is used only when the
             // assembly carries no version.
             VersionTextBlock.Text = version != null ? version.ToString(3) : "1.0.0";
@@ -73,7 +72,7 @@ namespace GamePatcher.Launcher
 
             try
             {
-                // 1) Verificar se o launcher está desatualizado (via version.txt remoto)
+                // Verificar se o launcher está desatualizado (via version.txt remoto)
                 var updateCheck = await LauncherUpdateService.CheckAndDownloadLauncherUpdateAsync(progress, _cts.Token).ConfigureAwait(true);
                 if (!updateCheck.VersionCheckSucceeded)
                 {
