@@ -2,15 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using GamePatcher.Launcher.Engine;
 using GamePatcher.Launcher.ViewModels;
 using GamePatcher.Launcher.Progress;
 using GamePatcher.Launcher.Config;
-using GamePatcher.Runtime.Progress;
 using GamePatcher.Runtime.Bundles;
 
 namespace GamePatcher.Launcher
